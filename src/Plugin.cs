@@ -6,7 +6,6 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using Jotunn.Entities;
-using Jotunn.Extensions;
 using Jotunn.Managers;
 using UnityEngine;
 

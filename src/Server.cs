@@ -10,9 +10,7 @@ using HarmonyLib;
 using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
-using Jotunn.Utils;
 using UnityEngine;
-using UnityEngine.UI;
 using Object = UnityEngine.Object;
 
 namespace TorraRel
@@ -411,7 +409,7 @@ namespace TorraRel
                 }
             }
             // Discord gets a hint instead of an empty message.
-            if (sb.Length == 0) sb.Append("Nothing on the calendar yet. Press F7 in game to add an event.");
+            if (sb.Length == 0) sb.Append("Nothing on the calendar yet. Press F9 in game to add an event.");
             Post("📅 The coming week in Draravo", sb.ToString());
             Plugin.Log.LogInfo("Calendar: weekly digest posted.");
         }
