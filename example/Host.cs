@@ -46,6 +46,8 @@ namespace Example
                 GUI.BeginPass();
                 Loader.SendMessage("OnGUI");
                 GUI.EndPass();
+                // A frame takes real time too, so replies from other threads can arrive.
+                System.Threading.Thread.Sleep(5);
             }
         }
 

@@ -57,13 +57,12 @@ namespace TorraRel
             }
         }
 
-        // Ends the worker; calls still queued are dropped.
+        // Ends the worker once the calls already queued are sent (waiting a few seconds at most).
         internal void Stop()
         {
             Thread t;
             lock (_lock)
             {
-                _queue.Clear();
                 t = _worker;
                 _worker = null;
                 Monitor.PulseAll(_lock);
@@ -79,7 +78,7 @@ namespace TorraRel
                 lock (_lock)
                 {
                     while (_queue.Count == 0 && _worker == Thread.CurrentThread) Monitor.Wait(_lock);
-                    if (_worker != Thread.CurrentThread) return;
+                    if (_queue.Count == 0) return;
                     job = _queue.Dequeue();
                 }
                 bool ok = false;
