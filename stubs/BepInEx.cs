@@ -23,15 +23,13 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependency : Attribute
     {
-        public string DependencyGUID { get; }
-        public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) { this.DependencyGUID = DependencyGUID; }
+        public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) { }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInIncompatibility : Attribute
     {
-        public string IncompatibilityGUID { get; }
-        public BepInIncompatibility(string IncompatibilityGUID) { this.IncompatibilityGUID = IncompatibilityGUID; }
+        public BepInIncompatibility(string IncompatibilityGUID) { }
     }
 
     public static class Paths
@@ -42,7 +40,6 @@ namespace BepInEx
 
     public sealed class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
     }
 
@@ -55,7 +52,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             BepInPlugin meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
-            Info = new PluginInfo { Metadata = meta, Location = GetType().Assembly.Location };
+            Info = new PluginInfo { Location = GetType().Assembly.Location };
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), true, meta);
             Logger = new ManualLogSource(meta.Name);
         }
@@ -144,7 +141,7 @@ namespace BepInEx.Configuration
         private readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
         private readonly Dictionary<string, string> _read = new Dictionary<string, string>();
         private readonly BepInPlugin _owner;
-        public string ConfigFilePath { get; }
+        private readonly string ConfigFilePath;
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin owner)
         {
@@ -216,7 +213,7 @@ namespace BepInEx.Configuration
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { Error = 2, Warning = 4, Info = 16, Debug = 32 }
+    public enum LogLevel { Error = 2, Warning = 4, Info = 16 }
 
     public sealed class LogEventArgs : EventArgs
     {

@@ -94,7 +94,6 @@ public class ZPackage
     }
 
     public byte[] GetArray() { return m_stream.ToArray(); }
-    public void SetPos(int pos) { m_stream.Position = pos; }
     public void Write(byte v) { m_writer.Write(v); }
     public void Write(int v) { m_writer.Write(v); }
     public void Write(long v) { m_writer.Write(v); }
@@ -126,10 +125,9 @@ public class MessageHud
 
 public class Menu
 {
-    private static bool s_visible = false;
-
+    // No game menu opens here.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static bool IsVisible() { return s_visible; }
+    public static bool IsVisible() { return false; }
 }
 
 public class Terminal
@@ -141,7 +139,6 @@ public class Terminal
     public class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
     }
 
@@ -179,7 +176,7 @@ public class Terminal
             AddString("Unknown command: " + args[0]);
             return;
         }
-        cmd.RunAction(new ConsoleEventArgs { Args = args, FullLine = text, Context = this });
+        cmd.RunAction(new ConsoleEventArgs { Args = args, Context = this });
     }
 }
 

@@ -56,13 +56,11 @@ namespace Jotunn.Entities
 {
     public class CustomPieceTable
     {
-        public GameObject PieceTablePrefab { get; }
         public PieceTable PieceTable { get; }
 
         public CustomPieceTable(string name, PieceTableConfig config)
         {
-            PieceTablePrefab = new GameObject(name);
-            PieceTable = PieceTablePrefab.AddComponent<PieceTable>();
+            PieceTable = new GameObject(name).AddComponent<PieceTable>();
             PieceTable.m_useCategories = config.UseCategories;
             PieceTable.m_canRemovePieces = config.CanRemovePieces;
         }
@@ -71,7 +69,6 @@ namespace Jotunn.Entities
     public class CustomItem
     {
         public GameObject ItemPrefab { get; }
-        public ItemConfig Config { get; }
 
         // A copy of the named vanilla prefab under the new name, with the config applied.
         public CustomItem(string name, string basePrefabName, ItemConfig config)
@@ -81,7 +78,6 @@ namespace Jotunn.Entities
                 throw new ArgumentException("no vanilla item prefab '" + basePrefabName + "'");
             ItemPrefab = UnityEngine.Object.Instantiate(source);
             ItemPrefab.name = name;
-            Config = config;
             config.Apply(ItemPrefab);
         }
     }

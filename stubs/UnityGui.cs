@@ -8,7 +8,6 @@ namespace UnityEngine
     public static class Screen
     {
         public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
     }
 
     public sealed class GUILayoutOption
@@ -49,7 +48,6 @@ namespace UnityEngine
         public static void SetNextControlName(string name) { s_nextName = name; }
 
         public static void Label(Rect position, string text) { Emit(text); }
-        public static void Box(Rect position, string text) { Emit(text); }
 
         internal static string Field(string text)
         {
