@@ -108,7 +108,7 @@ namespace TorraRel
             foreach (Holiday h in Holidays)
             {
                 DateTime start = h.NextStart(now.Date);
-                if (start >= now.Date && start < until)
+                if (start < until)
                     lines.Add("Holiday: " + h.Name + " from " + start.ToString("ddd yyyy-MM-dd", CultureInfo.InvariantCulture));
             }
             DateTime end;

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -41,8 +42,12 @@ namespace TorraRel.Tests
             {
                 DateTime at = DateTime.Now.AddDays(2);
                 Assert.Contains("(center) Added to the calendar: Raid night", g.Run("cal add " + Game.Local(at) + " Raid night"));
+                DateTime from = DateTime.UtcNow.Date.AddDays(-2);
+                g.Run("set Server Holidays " + from.ToString("MM-dd") + ".." + from.AddDays(4).ToString("MM-dd") + " Fair");
+                g.Run("wait 31");
                 string list = g.Run("cal list");
                 Assert.Contains("#1 " + Client.Local(at.ToUniversalTime()) + " Raid night (by Host)", list);
+                Assert.Contains("Holiday: Fair from " + from.ToString("ddd yyyy-MM-dd", CultureInfo.InvariantCulture), list);
                 Assert.Contains("Removed from the calendar: Raid night", g.Run("cal del 1"));
                 Assert.Contains("Nothing on the calendar", g.Run("set Server Holidays") + g.Run("set Server SeasonStart") + g.Run("wait 31") + g.Run("cal list"));
                 Assert.Contains("no event #1", g.Run("cal del 1"));
