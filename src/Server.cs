@@ -29,6 +29,8 @@ namespace TorraRel
         private static bool s_started;
         private static float s_nextTick;
         private static string s_lastConfigKey = "";
+        // Set while the calendar file exists but could not be read, so Save keeps it.
+        private static bool s_unreadable;
 
         internal static void Start(string configDir)
         {
@@ -43,7 +45,9 @@ namespace TorraRel
                 if (File.Exists(s_path))
                 {
                     List<string> warn = new List<string>();
+                    s_unreadable = true;
                     s_events.AddRange(Cal.FromTsv(File.ReadAllText(s_path, Encoding.UTF8), warn));
+                    s_unreadable = false;
                     foreach (string m in warn) Plugin.Log.LogWarning("Calendar file: " + m);
                 }
                 if (File.Exists(s_digestPath)) s_lastDigest = File.ReadAllText(s_digestPath).Trim();
@@ -103,6 +107,7 @@ namespace TorraRel
 
         private static void Save()
         {
+            if (s_unreadable) { Plugin.Log.LogWarning("Calendar: not saved, " + s_path + " could not be read at startup."); return; }
             try
             {
                 // Write to a temp file first, so a failed write leaves the old calendar in place.

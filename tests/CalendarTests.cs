@@ -33,6 +33,19 @@ namespace TorraRel.Tests
                 g.Run("wait 31");
                 Assert.Equal(28, Client.SeasonLength);
             }
+            // A calendar file that is locked at startup is kept, not saved over.
+            FileStream lockStream = null;
+            using (Game g = new Game(prepare: dir =>
+            {
+                File.WriteAllText(Path.Combine(dir, "draravo-calendar.tsv"), Line(9, now.AddDays(3), "Feast", "a"));
+                lockStream = new FileStream(Path.Combine(dir, "draravo-calendar.tsv"), FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+            }))
+            {
+                Assert.Contains("could not read", g.Output);
+                g.Run("cal add " + Game.Local(DateTime.Now.AddDays(2)) + " Market day");
+                lockStream.Dispose();
+                Assert.Contains("Feast", File.ReadAllText(Path.Combine(g.Dir, "draravo-calendar.tsv")));
+            }
         }
 
         [Fact]

@@ -31,6 +31,7 @@ namespace TorraRel.Tests
             Field("s_nextId").SetValue(null, 1);
             Field("s_lastDigest").SetValue(null, "");
             Field("s_started").SetValue(null, false);
+            Field("s_unreadable").SetValue(null, false);
             Field("s_nextTick").SetValue(null, 0f);
             Ui.Open = false;
             Host = new Host(Dir, typeof(Plugin).Assembly.Location);
