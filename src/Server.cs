@@ -129,7 +129,7 @@ namespace TorraRel
             ZPackage p = new ZPackage();
             // Clients read these fields in exactly this order, so any change here must be matched
             // by the reader.
-            p.Write((byte)1); // pack version
+            p.Write(Plugin.PacketVersion);
             p.Write(Plugin.Holidays.Value ?? "");
             DateTime day;
             // 0 ticks means the season start is missing or unparseable.
@@ -162,12 +162,12 @@ namespace TorraRel
         private static void Broadcast()
         {
             if (ZRoutedRpc.instance == null) return;
-            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "VFest_CalList", Package());
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, Plugin.RpcList, Package());
         }
 
         internal static void OnRequest(long sender)
         {
-            if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(sender, "VFest_CalList", Package());
+            if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(sender, Plugin.RpcList, Package());
         }
 
         // The sender's name and host id.
