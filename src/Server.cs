@@ -401,12 +401,12 @@ namespace TorraRel
             DateTime day;
             if (TryDay(Plugin.SeasonStart.Value, out day))
             {
-                int envelopes;
-                DateTime season = Cal.SeasonEnd(now, day, Plugin.SeasonLengthDays.Value, out envelopes);
+                int seasonNumber;
+                DateTime seasonEnd = Cal.SeasonEnd(now, day, Plugin.SeasonLengthDays.Value, out seasonNumber);
                 // The season end is shown from 10 days out (the week plus 3 days).
-                if (season > now && season < horizon.AddDays(3))
+                if (seasonEnd > now && seasonEnd < horizon.AddDays(3))
                 {
-                    long ts = (long)(season - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
+                    long ts = (long)(seasonEnd - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
                     sb.Append("• ⏳ The season ends <t:").Append(ts).Append(":R>");
                     if (Plugin.FestivalDays.Value > 0)
                         sb.Append(" — the festival runs its last ").Append(Plugin.FestivalDays.Value).Append(" days");
