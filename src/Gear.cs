@@ -181,13 +181,13 @@ namespace TorraRel
             // A single variant, matching the one texture and icon set here.
             s.m_variants = 1;
             s.m_icons = new[] { Icon(row[1]) };
-            ItemDrop losingSource = Jotunn.Managers.PrefabManager.Instance.GetPrefab("CapeLinen").GetComponent<ItemDrop>();
-            ItemDrop.ItemData.SharedData losingLook = losingSource.m_itemData.m_shared;
+            ItemDrop linenCape = PrefabManager.Instance.GetPrefab("CapeLinen").GetComponent<ItemDrop>();
+            ItemDrop.ItemData.SharedData linen = linenCape.m_itemData.m_shared;
             // The list itself is new, so adding or removing entries on this cape does not touch
             // the linen cape's list.
-            s.m_damageModifiers = new List<HitData.DamageModPair>(losingLook.m_damageModifiers);
-            s.m_armor = losingLook.m_armor; s.m_armorPerLevel = losingLook.m_armorPerLevel;
-            s.m_weight = losingLook.m_weight; s.m_equipStatusEffect = losingLook.m_equipStatusEffect;
+            s.m_damageModifiers = new List<HitData.DamageModPair>(linen.m_damageModifiers);
+            s.m_armor = linen.m_armor; s.m_armorPerLevel = linen.m_armorPerLevel;
+            s.m_weight = linen.m_weight; s.m_equipStatusEffect = linen.m_equipStatusEffect;
             s.m_value = 0;
             ItemManager.Instance.AddItem(item);
         }
