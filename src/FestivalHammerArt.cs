@@ -52,8 +52,8 @@ namespace TorraRel
                 // exists; the second pass skips the attach subtree, so no renderer lands in both
                 // plans.
                 plans.Add(Collect(attach, null, true));
-                Plan held = Collect(prefab.transform, attach, false);
-                if (held != null) plans.Add(held);
+                Plan rest = Collect(prefab.transform, attach, false);
+                if (rest != null) plans.Add(rest);
 
                 string itemPath = Path.Combine(Path.Combine(assets, "items"), "vfest_hammer");
                 mesh = ReadMesh(Path.Combine(itemPath, "festival_hammer.obj"));
