@@ -47,7 +47,7 @@ namespace TorraRel
             int triangles = 0;
             char[] ws = new[] { ' ', '\t' };
             // corner buffers for one face; grown for larger faces.
-            int[] x = new int[4], y = new int[4], z = new int[4];
+            int[] posIndex = new int[4], uvIndex = new int[4], normalIndex = new int[4];
             // The three corner slots of the current fan triangle, in output order.
             int[] k = new int[3];
             foreach (string line in File.ReadLines(path))
@@ -75,33 +75,33 @@ namespace TorraRel
                 else if (f[0] == "f" && f.Length >= 4)
                 {
                     // Corners on this face; at least three, since f.Length >= 4.
-                    int n_c = f.Length - 1;
-                    if (x.Length < n_c)
+                    int corners = f.Length - 1;
+                    if (posIndex.Length < corners)
                     {
-                        x = new int[n_c];
-                        y = new int[n_c];
-                        z = new int[n_c];
+                        posIndex = new int[corners];
+                        uvIndex = new int[corners];
+                        normalIndex = new int[corners];
                     }
-                    for (int i = 0; i < n_c; i++)
+                    for (int i = 0; i < corners; i++)
                     {
                         string tok = f[i + 1];
                         int start = 0;
                         // Indices resolve against what has been read so far, so a reference to a
-                        // later vertex throws FormatException. y and z are -1 when the corner has
-                        // no vt or vn.
-                        x[i] = ReadIndex(tok, ref start, pos.Count);
-                        y[i] = ReadOptionalIndex(tok, ref start, uv.Count);
-                        z[i] = ReadOptionalIndex(tok, ref start, nor.Count);
+                        // later vertex throws FormatException. uvIndex and normalIndex are -1 when
+                        // the corner has no vt or vn.
+                        posIndex[i] = ReadIndex(tok, ref start, pos.Count);
+                        uvIndex[i] = ReadOptionalIndex(tok, ref start, uv.Count);
+                        normalIndex[i] = ReadOptionalIndex(tok, ref start, nor.Count);
                     }
                     // Fan from corner 0: a quad 0 1 2 3 gives (0,1,2) and (0,2,3).
-                    for (int tfan = 1; tfan + 1 < n_c; tfan++)
+                    for (int fan = 1; fan + 1 < corners; fan++)
                     {
                         k[0] = 0;
-                        k[1] = tfan;
-                        k[2] = tfan + 1;
-                        Vector3 a = pos[x[k[0]]];
-                        Vector3 b = pos[x[k[1]]];
-                        Vector3 c = pos[x[k[2]]];
+                        k[1] = fan;
+                        k[2] = fan + 1;
+                        Vector3 a = pos[posIndex[k[0]]];
+                        Vector3 b = pos[posIndex[k[1]]];
+                        Vector3 c = pos[posIndex[k[2]]];
                         Vector3 geom = Vector3.Cross(b - a, c - a);
                         // Skips near-zero-area triangles (cross length under 1e-7), which have no
                         // usable direction.
@@ -112,9 +112,9 @@ namespace TorraRel
                         Vector3 want = Vector3.zero;
                         for (int w = 0; w < k.Length; w++)
                         {
-                            if (z[k[w]] >= 0)
+                            if (normalIndex[k[w]] >= 0)
                             {
-                                want += nor[z[k[w]]];
+                                want += nor[normalIndex[k[w]]];
                             }
                         }
                         // Reached when no corner has a normal or they cancel out. Because Pos
@@ -128,8 +128,8 @@ namespace TorraRel
                         bool flip = Vector3.Dot(geom, want) < 0f;
                         if (flip)
                         {
-                            k[1] = tfan + 1;
-                            k[2] = tfan;
+                            k[1] = fan + 1;
+                            k[2] = fan;
                             reordered++;
                         }
                         triangles++;
@@ -138,10 +138,10 @@ namespace TorraRel
                         for (int w = 0; w < k.Length; w++)
                         {
                             tri.Add(v.Count);
-                            v.Add(pos[x[k[w]]]);
-                            n.Add(z[k[w]] >= 0 ? nor[z[k[w]]] : face);
+                            v.Add(pos[posIndex[k[w]]]);
+                            n.Add(normalIndex[k[w]] >= 0 ? nor[normalIndex[k[w]]] : face);
                             // Corners without vt get UV (0, 0).
-                            t.Add(y[k[w]] >= 0 ? uv[y[k[w]]] : Vector2.zero);
+                            t.Add(uvIndex[k[w]] >= 0 ? uv[uvIndex[k[w]]] : Vector2.zero);
                         }
                     }
                 }
