@@ -420,16 +420,14 @@ namespace TorraRel
                         return AccessTools.Method(info.declaringType, info.methodName, info.argumentTypes);
                     }
                     // An ambiguous name turns this patch off instead of throwing.
-                    MethodBase resolved;
                     try
                     {
-                        resolved = AccessTools.Method(info.declaringType, info.methodName);
+                        return AccessTools.Method(info.declaringType, info.methodName);
                     }
                     catch (AmbiguousMatchException)
                     {
-                        resolved = null;
+                        return null;
                     }
-                    return resolved;
             }
         }
     }
