@@ -220,7 +220,7 @@ namespace TorraRel
                 else if (t[0] == "f")
                 {
                     if (t.Length != 4) throw new InvalidDataException("Hammer OBJ must be triangulated");
-                    int[] face = new int[3]; Vector3 geometric; Vector3 shadingSum;
+                    int[] face = new int[3];
                     for (int c = 0; c < 3; c++)
                     {
                         string[] slots = t[c + 1].Split('/');
@@ -237,8 +237,8 @@ namespace TorraRel
                     // The cross product follows the reversed winding that is stored below, so a
                     // positive dot with the summed shading normals means the stored triangle faces
                     // the way its normals point; zero-area faces and mismatches are rejected.
-                    geometric = Vector3.Cross(pos[face[2]] - pos[face[0]], pos[face[1]] - pos[face[0]]);
-                    shadingSum = nrm[face[0]] + nrm[face[1]] + nrm[face[2]];
+                    Vector3 geometric = Vector3.Cross(pos[face[2]] - pos[face[0]], pos[face[1]] - pos[face[0]]);
+                    Vector3 shadingSum = nrm[face[0]] + nrm[face[1]] + nrm[face[2]];
                     if (geometric.sqrMagnitude < 1e-14f || Vector3.Dot(geometric, shadingSum) <= 0f)
                         throw new InvalidDataException("Degenerate face or winding/normal mismatch");
                     tri.Add(face[0]); tri.Add(face[2]); tri.Add(face[1]);
